@@ -308,9 +308,12 @@ namespace UnityEngine
             foreach (string message in new[] { "Update", "LateUpdate" })
                 foreach (MonoBehaviour behaviour in running)
                     if (behaviour != null && behaviour.awoken && behaviour.enabled && behaviour.gameObject.activeInHierarchy) behaviour.Message(message);
-            Object[] destroying = PendingDestroy.ToArray();
-            PendingDestroy.Clear();
-            foreach (Object obj in destroying) if (!obj.destroyed) obj.DestroyNow();
+            while (PendingDestroy.Count > 0)
+            {
+                Object[] destroying = PendingDestroy.ToArray();
+                PendingDestroy.Clear();
+                foreach (Object obj in destroying) if (!obj.destroyed) obj.DestroyNow();
+            }
             EnterPressed = false;
         }
 
