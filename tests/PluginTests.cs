@@ -255,8 +255,9 @@ namespace SignColorPicker.Tests
             Run("open");
             Assert.Equal("Hello world", Editor.text);
             Assert.Equal(11, Editor.characterLimit);
+            Editor.text = "Hell</size>";
             Run("click SignSmileButton", "click Symbol_2605");
-            Assert.Equal("Hello world", Editor.text);
+            Assert.Equal("Hell</size>", Editor.text);
         }
 
         [Fact]
