@@ -10,11 +10,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, Left, Center, MidlineLeft }
+    public enum TextAlignmentOptions { TopLeft, Left, Center, MidlineLeft }
     public enum VerticalAlignmentOptions { Top, Middle, Bottom }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum TextOverflowModes { Overflow }
+    public enum FontStyles { Normal, Bold }
 
     public class TMP_FontAsset : UnityEngine.Object
     {
