@@ -49,6 +49,7 @@ namespace SignColorPicker
         private static object standardInput;
         private static float standardInputFontSize, editorFontSize;
         private static Action restoreInputAppearance;
+        private static Material captionMaterial;
         private ConfigEntry<string> customColors;
         private static readonly List<Action> RestoreButtons = new List<Action>();
         private static List<uint> availableSymbols = new List<uint>();
@@ -117,6 +118,8 @@ namespace SignColorPicker
             RestoreButtons.Clear();
             if (root != null) UnityEngine.Object.Destroy(root);
             root = null;
+            if (captionMaterial != null) UnityEngine.Object.Destroy(captionMaterial);
+            captionMaterial = null;
             menu = null;
             picker = null;
             symbolButton = null;
@@ -633,7 +636,11 @@ namespace SignColorPicker
                 {
                     captionLanguage = language;
                     Caption(picker, Russian ? "Цвет" : "Color");
-                    if (symbolButton != null) Caption(symbolButton, Russian ? "Символы" : "Symbols");
+                    if (symbolButton != null)
+                    {
+                        Caption(symbolButton, Russian ? "Символы" : "Symbols");
+                        SetCaptionColor(symbolButton, new Color(1f, 0.8f, 0.35f));
+                    }
                     foreach (Button button in root.GetComponentsInChildren<Button>(true)) SetButtonTooltip(button);
                     if (hexInput != null)
                     {
@@ -986,6 +993,13 @@ namespace SignColorPicker
                             size == "Auto" ? "Automatic size" : "Size " + size);
                     }
                     else if (button.name.StartsWith("SymbolPage_", StringComparison.Ordinal)) AddTooltip(button, "Страницы символов", "Symbol pages");
+                    else if (button.name.StartsWith("Symbol_", StringComparison.Ordinal))
+                    {
+                        string symbol = char.ConvertFromUtf32(Convert.ToInt32(button.name.Substring(7), 16));
+                        AddTooltip(button, "Добавить символ " + symbol, "Insert symbol " + symbol);
+                    }
+                    // Swatch 0 is the empty default entry; the other swatches show their HEX value.
+                    else if (button.name == "Color_0") AddTooltip(button, "Стандартный цвет таблички", "Default sign color");
                     break;
             }
         }
@@ -1061,11 +1075,15 @@ namespace SignColorPicker
                 if (legacyText == null) throw new InvalidOperationException("Button font not found");
                 TextMeshProUGUI caption = captionObject.AddComponent<TextMeshProUGUI>();
                 caption.font = legacyText.font;
-                // A new material instance, so whitening the face colour does not change the source
-                // button's shared material.
-                Material material = new Material(legacyText.fontSharedMaterial);
-                if (material.HasProperty("_FaceColor")) material.SetColor("_FaceColor", Color.white);
-                caption.fontMaterial = material;
+                // A copy of the source's material, so whitening the face colour does not change the
+                // source button's shared material. One copy serves every caption of the dialog;
+                // Cleanup destroys it.
+                if (captionMaterial == null)
+                {
+                    captionMaterial = new Material(legacyText.fontSharedMaterial);
+                    if (captionMaterial.HasProperty("_FaceColor")) captionMaterial.SetColor("_FaceColor", Color.white);
+                }
+                caption.fontMaterial = captionMaterial;
                 caption.fontSize = legacyText.fontSize;
                 caption.fontStyle = legacyText.fontStyle;
                 caption.alignment = TextAlignmentOptions.Center;
