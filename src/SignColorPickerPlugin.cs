@@ -484,7 +484,6 @@ namespace SignColorPicker
                 caption.textWrappingMode = TextWrappingModes.NoWrap; caption.text = symbol;
                 captionObject.SetActive(true);
                 button.onClick.AddListener(() => InsertSymbol(symbol));
-                AddTooltip(button, "Добавить символ " + symbol, "Insert symbol " + symbol);
             }
             for (int i = 0; i < 3; i++)
             {
