@@ -31,7 +31,7 @@ namespace SignColorPicker
         private Harmony harmony;
         private static SignColorPickerPlugin instance;
         private static TextInput owner;
-        private static GameObject root, menu;
+        private static GameObject root, colorMenu;
         private static Button picker;
         private static string selectedColor = "";
         private static readonly float[] FontSizes = { 2, 3, 4, 5, 6, 7, 8, 9, 10, 12, 14, 16, 18, 20, 24, 28, 32, 36, 40, 48, 56, 64 };
@@ -120,7 +120,7 @@ namespace SignColorPicker
             root = null;
             if (captionMaterial != null) UnityEngine.Object.Destroy(captionMaterial);
             captionMaterial = null;
-            menu = null;
+            colorMenu = null;
             picker = null;
             symbolButton = null;
             symbolMenu = null;
@@ -205,22 +205,22 @@ namespace SignColorPicker
                 // Forces layout so PositionPicker reads current rect sizes and world corners.
                 Canvas.ForceUpdateCanvases();
                 PositionPicker(panel, cancel, rootRect, target);
-                picker.onClick.AddListener(() => ToggleMenu(menu, picker));
+                picker.onClick.AddListener(() => ToggleMenu(colorMenu, picker));
 
-                menu = new GameObject("SignColorMenu", typeof(RectTransform), typeof(Image));
-                RectTransform menuRect = (RectTransform)menu.transform;
+                colorMenu = new GameObject("SignColorMenu", typeof(RectTransform), typeof(Image));
+                RectTransform menuRect = (RectTransform)colorMenu.transform;
                 menuRect.SetParent(rootRect, false);
                 menuRect.anchorMin = menuRect.anchorMax = new Vector2(0.5f, 0.5f);
                 menuRect.pivot = new Vector2(0f, 1f);
                 menuRect.anchoredPosition = new Vector2(0f, -5f);
-                menu.GetComponent<Image>().color = new Color(0.12f, 0.09f, 0.06f, 0.98f);
+                colorMenu.GetComponent<Image>().color = new Color(0.12f, 0.09f, 0.06f, 0.98f);
                 // Must be set before RebuildPalette, which returns early without it.
                 paletteTemplate = cancel;
                 ConfigReload();
                 RebuildPalette();
                 // Recorded so Update does not re-caption on the next frame.
                 captionLanguage = Russian ? "Russian" : "English";
-                menu.SetActive(false);
+                colorMenu.SetActive(false);
                 MarkCurrent();
                 // The row layout inside needs the colour menu and picker created here.
                 CreateSymbolPicker(panel, cancel, rootRect);
@@ -248,7 +248,7 @@ namespace SignColorPicker
             Caption(alignmentButton, AlignmentCaption(selectedVertical));
             alignmentButton.onClick.AddListener(() =>
             {
-                if (menu != null) menu.SetActive(false);
+                if (colorMenu != null) colorMenu.SetActive(false);
                 if (symbolMenu != null) symbolMenu.SetActive(false);
                 if (sizeMenu != null) sizeMenu.SetActive(false);
                 // Cycles 0 centre, 1 top, 2 bottom. It is stored on the sign only when the text is
@@ -297,7 +297,7 @@ namespace SignColorPicker
             editingHex = false;
             // Read before the loop below, which hides this same menu.
             bool show = !selected.activeSelf;
-            if (menu != null) menu.SetActive(false);
+            if (colorMenu != null) colorMenu.SetActive(false);
             if (symbolMenu != null) symbolMenu.SetActive(false);
             if (sizeMenu != null) sizeMenu.SetActive(false);
             if (show)
@@ -566,7 +566,7 @@ namespace SignColorPicker
             // corner.
             sizeMenu.transform.position = sizeRect.TransformPoint(new Vector3(sizeRect.rect.xMin, sizeRect.rect.yMin - 5f, 0));
             RectTransform pickerRect = (RectTransform)picker.transform;
-            menu.transform.position = pickerRect.TransformPoint(new Vector3(pickerRect.rect.xMin, pickerRect.rect.yMin - 5f, 0));
+            colorMenu.transform.position = pickerRect.TransformPoint(new Vector3(pickerRect.rect.xMin, pickerRect.rect.yMin - 5f, 0));
         }
         private static void InsertSymbol(string value)
         {
@@ -622,7 +622,7 @@ namespace SignColorPicker
             if (paletteDirty)
             {
                 paletteDirty = false;
-                if (menu != null && paletteTemplate != null)
+                if (colorMenu != null && paletteTemplate != null)
                     RebuildPalette();
             }
 
@@ -643,7 +643,7 @@ namespace SignColorPicker
                     foreach (Button button in root.GetComponentsInChildren<Button>(true)) SetButtonTooltip(button);
                     if (hexInput != null)
                     {
-                        menu.transform.Find("HexHeading").GetComponent<TMP_Text>().text = Russian ? "Свой HEX-цвет" : "Custom HEX color";
+                        colorMenu.transform.Find("HexHeading").GetComponent<TMP_Text>().text = Russian ? "Свой HEX-цвет" : "Custom HEX color";
                         // The status text is cleared because it is in the old language.
                         hexStatus.text = "";
                     }
@@ -653,8 +653,8 @@ namespace SignColorPicker
         }
         private static void RebuildPalette()
         {
-            if (menu == null || paletteTemplate == null) return;
-            RectTransform palette = (RectTransform)menu.transform;
+            if (colorMenu == null || paletteTemplate == null) return;
+            RectTransform palette = (RectTransform)colorMenu.transform;
             for (int i = palette.childCount - 1; i >= 0; i--)
             {
                 Transform child = palette.GetChild(i);
@@ -1132,7 +1132,7 @@ namespace SignColorPicker
         {
             selectedColor = value;
             UpdateInputColor();
-            menu.SetActive(false);
+            colorMenu.SetActive(false);
             MarkCurrent();
             AccessTools.Method(input.GetType(), "ActivateInputField")?.Invoke(input, null);
         }
@@ -1242,7 +1242,7 @@ namespace SignColorPicker
         {
             bool wasEditingHex = editingHex;
             // Mode 1 starts hex editing only while the palette is shown. Any other mode ends it.
-            editingHex = mode == 1 && hexInput != null && menu != null && menu.activeInHierarchy;
+            editingHex = mode == 1 && hexInput != null && colorMenu != null && colorMenu.activeInHierarchy;
             if (editingHex)
             {
                 DeactivateMainInput();
@@ -1266,7 +1266,7 @@ namespace SignColorPicker
         {
             // Every frame while hex editing, the main field stays inactive and the hex field stays
             // selected and focused.
-            if (!editingHex || hexInput == null || menu == null || !menu.activeInHierarchy) return;
+            if (!editingHex || hexInput == null || colorMenu == null || !colorMenu.activeInHierarchy) return;
             DeactivateMainInput();
             EventSystem events = EventSystem.current;
             if (events == null) return;
@@ -1280,7 +1280,7 @@ namespace SignColorPicker
             // This prefix runs for every TMP_InputField. It blocks only the sign's main field, and
             // only while the hex field is being edited with the palette open.
             return !IsMainFocusBlocked(__instance, input,
-                editingHex && hexInput != null && menu != null && menu.activeInHierarchy);
+                editingHex && hexInput != null && colorMenu != null && colorMenu.activeInHierarchy);
         }
         private static bool IsMainFocusBlocked(object candidate, object main, bool hexActive)
         {
