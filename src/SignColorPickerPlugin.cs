@@ -216,12 +216,12 @@ namespace SignColorPicker
                 colorMenu.GetComponent<Image>().color = new Color(0.12f, 0.09f, 0.06f, 0.98f);
                 // Must be set before RebuildPalette, which returns early without it.
                 paletteTemplate = cancel;
-                ConfigReload();
+                ReloadConfig();
                 RebuildPalette();
                 // Recorded so Update does not re-caption on the next frame.
                 captionLanguage = Russian ? "Russian" : "English";
                 colorMenu.SetActive(false);
-                MarkCurrent();
+                MarkCurrentColor();
                 // The row layout inside needs the colour menu and picker created here.
                 CreateSymbolPicker(panel, cancel, rootRect);
             }
@@ -647,7 +647,7 @@ namespace SignColorPicker
                         // The status text is cleared because it is in the old language.
                         hexStatus.text = "";
                     }
-                    MarkCurrent();
+                    MarkCurrentColor();
                 }
             }
         }
@@ -667,7 +667,7 @@ namespace SignColorPicker
                 }
             }
 
-            string[] colors = Values.Concat(CustomHexColors()).ToArray();
+            string[] colors = BuiltInColors.Concat(CustomHexColors()).ToArray();
             // Five swatches per row. 20 built-in plus the 2 default custom colours make 22, or 5
             // rows, for a height of 95 + 180 = 275.
             int rows = (colors.Length + 4) / 5;
@@ -696,7 +696,7 @@ namespace SignColorPicker
                 swatchButton.targetGraphic = image;
                 swatchButton.transition = Selectable.Transition.None;
                 swatchButton.navigation = new Navigation { mode = Navigation.Mode.None };
-                swatchButton.onClick.AddListener(() => Apply(selectedValue));
+                swatchButton.onClick.AddListener(() => ApplyColor(selectedValue));
                 AttachFocusHandler(swatchObject, 0, false);
                 AddTooltip(swatchButton, selectedValue.Length == 0 ? "Стандартный цвет таблички" : selectedValue,
                     selectedValue.Length == 0 ? "Default sign color" : selectedValue);
@@ -810,7 +810,7 @@ namespace SignColorPicker
             foreach (string entry in (existing ?? "").Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 if (NormalizeHex(entry) == color) return existing;
             // A built-in palette colour also counts as already present.
-            if (Values.Contains(color)) return existing;
+            if (BuiltInColors.Contains(color)) return existing;
             return !string.IsNullOrWhiteSpace(existing)
                 ? existing.TrimEnd() + ", " + color
                 : color;
@@ -826,7 +826,7 @@ namespace SignColorPicker
                 return;
             }
             // Reloads first so colours added to the file since the last poll are not overwritten.
-            ConfigReload();
+            ReloadConfig();
             string current = instance.customColors.Value;
             string updated = AppendHexColor(current, added);
             // AppendHexColor returns the same string when nothing was added.
@@ -897,7 +897,7 @@ namespace SignColorPicker
         private static GameObject tooltipPrefab;
         private static Button paletteTemplate;
 
-        private static void ConfigReload()
+        private static void ReloadConfig()
         {
             try { instance.Config.Reload(); }
             catch (Exception e) { instance.Logger.LogWarning("Cannot reload palette config: " + e.Message); }
@@ -1128,15 +1128,15 @@ namespace SignColorPicker
             foreach (Text label in caption.GetComponents<Text>()) label.text = text;
         }
 
-        private static void Apply(string value)
+        private static void ApplyColor(string value)
         {
             selectedColor = value;
             UpdateInputColor();
             colorMenu.SetActive(false);
-            MarkCurrent();
+            MarkCurrentColor();
             AccessTools.Method(input.GetType(), "ActivateInputField")?.Invoke(input, null);
         }
-        private static void MarkCurrent()
+        private static void MarkCurrentColor()
         {
             Color color = Color.black;
             // An empty or unparsable selection shows a black caption.
@@ -1151,7 +1151,7 @@ namespace SignColorPicker
         /// <summary>
         /// The empty first entry is the default sign colour, for which no tag is written.
         /// </summary>
-        private static readonly string[] Values =
+        private static readonly string[] BuiltInColors =
         {
             "", "#FFFFFF", "#FF4040", "#FF8800", "#FFFF00", "#40FF40", "#00FFFF", "#4080FF", "#B060FF", "#FF80C0",
             "#C0C0C0", "#808080", "#800000", "#FF6347", "#FFD700", "#808000", "#008000", "#008080", "#000080", "#FF00FF"
