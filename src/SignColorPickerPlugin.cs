@@ -164,17 +164,16 @@ namespace SignColorPicker
             if (!(sign is Sign)) return;
 
             string originalText = null;
-            // This local shadows the static originalLimit. The static holds the unraised limit
-            // from __state. The local holds the field's limit before LoadEditorText changes it, so
-            // the catch block can put it back.
-            int originalLimit = 0;
+            // The field's limit before LoadEditorText changes it, so the catch block can put it
+            // back. The static originalLimit holds the unraised limit from __state.
+            int fieldLimit = 0;
             try
             {
                 owner = __instance;
                 input = Field(__instance, "m_inputField");
-                SignColorPickerPlugin.originalLimit = __state;
+                originalLimit = __state;
                 originalText = sign.GetText();
-                originalLimit = (int)Get("characterLimit");
+                fieldLimit = (int)Get("characterLimit");
                 InitializeEditor(originalText);
                 // Mode 2 is the value HandleInputPointer reads as the main field.
                 AttachFocusHandler(((TMP_InputField)input).gameObject, 2, true);
@@ -232,7 +231,7 @@ namespace SignColorPicker
                 // text goes back with its tags, which undoes what LoadEditorText stripped.
                 if (input != null && originalText != null)
                 {
-                    Set("characterLimit", originalLimit);
+                    Set("characterLimit", fieldLimit);
                     Set("text", originalText);
                 }
                 Cleanup();
@@ -677,7 +676,7 @@ namespace SignColorPicker
             if (hexInput == null) CreateHexHeader(paletteTemplate, palette);
             for (int i = 0; i < colors.Length; i++)
             {
-                string selectedValue = colors[i];
+                string swatchColor = colors[i];
                 GameObject swatchObject = new GameObject("Color_" + i, typeof(RectTransform), typeof(Image), typeof(Button));
                 RectTransform swatch = (RectTransform)swatchObject.transform;
                 swatch.SetParent(palette, false);
@@ -689,17 +688,17 @@ namespace SignColorPicker
                 Color sample = Color.black;
                 // The empty entry is the default sign colour; no tag is written and it shows as
                 // black.
-                if (selectedValue.Length > 0) ColorUtility.TryParseHtmlString(selectedValue, out sample);
+                if (swatchColor.Length > 0) ColorUtility.TryParseHtmlString(swatchColor, out sample);
                 Image image = swatchObject.GetComponent<Image>();
                 image.color = sample;
                 Button swatchButton = swatchObject.GetComponent<Button>();
                 swatchButton.targetGraphic = image;
                 swatchButton.transition = Selectable.Transition.None;
                 swatchButton.navigation = new Navigation { mode = Navigation.Mode.None };
-                swatchButton.onClick.AddListener(() => ApplyColor(selectedValue));
+                swatchButton.onClick.AddListener(() => ApplyColor(swatchColor));
                 AttachFocusHandler(swatchObject, 0, false);
-                AddTooltip(swatchButton, selectedValue.Length == 0 ? "Стандартный цвет таблички" : selectedValue,
-                    selectedValue.Length == 0 ? "Default sign color" : selectedValue);
+                AddTooltip(swatchButton, swatchColor.Length == 0 ? "Стандартный цвет таблички" : swatchColor,
+                    swatchColor.Length == 0 ? "Default sign color" : swatchColor);
             }
         }
         private static TMP_Text HeaderLabel(Transform parent, string name, string text, Vector2 position, Vector2 size, float fontSize)
@@ -1070,25 +1069,25 @@ namespace SignColorPicker
             }
             else
             {
-                TMP_Text legacyText = source.GetComponentsInChildren<TMP_Text>(false).FirstOrDefault(t => t.font != null);
-                if (legacyText == null) throw new InvalidOperationException("Button font not found");
+                TMP_Text sourceText = source.GetComponentsInChildren<TMP_Text>(false).FirstOrDefault(t => t.font != null);
+                if (sourceText == null) throw new InvalidOperationException("Button font not found");
                 TextMeshProUGUI caption = captionObject.AddComponent<TextMeshProUGUI>();
-                caption.font = legacyText.font;
+                caption.font = sourceText.font;
                 // A copy of the source's material, so whitening the face colour does not change the
                 // source button's shared material. One copy serves every caption of the dialog;
                 // Cleanup destroys it.
                 if (captionMaterial == null)
                 {
-                    captionMaterial = new Material(legacyText.fontSharedMaterial);
+                    captionMaterial = new Material(sourceText.fontSharedMaterial);
                     if (captionMaterial.HasProperty("_FaceColor")) captionMaterial.SetColor("_FaceColor", Color.white);
                 }
                 caption.fontMaterial = captionMaterial;
-                caption.fontSize = legacyText.fontSize;
-                caption.fontStyle = legacyText.fontStyle;
+                caption.fontSize = sourceText.fontSize;
+                caption.fontStyle = sourceText.fontStyle;
                 caption.alignment = TextAlignmentOptions.Center;
                 caption.enableAutoSizing = true;
                 caption.fontSizeMin = 12f;
-                caption.fontSizeMax = legacyText.fontSize;
+                caption.fontSizeMax = sourceText.fontSize;
                 caption.textWrappingMode = TextWrappingModes.NoWrap;
                 caption.overflowMode = TextOverflowModes.Overflow;
                 caption.richText = true;
