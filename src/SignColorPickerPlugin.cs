@@ -412,10 +412,9 @@ namespace SignColorPicker
         }
         private static void MarkCurrentSize()
         {
-            string size = selectedSize;
-            Caption(sizeButton, size.Length == 0 ? "A" : size);
+            Caption(sizeButton, selectedSize.Length == 0 ? "A" : selectedSize);
             foreach (KeyValuePair<string, Button> option in SizeOptions)
-                SetCaptionColor(option.Value, option.Key == size ? new Color(1f, 0.8f, 0.35f) : Color.white);
+                SetCaptionColor(option.Value, option.Key == selectedSize ? new Color(1f, 0.8f, 0.35f) : Color.white);
         }
         private static void CollectSymbols()
         {
@@ -511,17 +510,17 @@ namespace SignColorPicker
 
         private static void ArrangeButtonRow(RectTransform parent, Button cancel, Button ok)
         {
-            RectTransform startRect = (RectTransform)picker.transform;
+            RectTransform pickerRect = (RectTransform)picker.transform;
             RectTransform okRect = (RectTransform)ok.transform;
             Vector3[] corners = new Vector3[4];
-            startRect.GetWorldCorners(corners);
+            pickerRect.GetWorldCorners(corners);
             // The row runs from the picker's left edge, set by PositionPicker, to OK's right edge,
             // in parent space.
             float left = corners.Min(c => parent.InverseTransformPoint(c).x);
             okRect.GetWorldCorners(corners);
             float right = corners.Max(c => parent.InverseTransformPoint(c).x);
-            float centerY = parent.InverseTransformPoint(startRect.TransformPoint(startRect.rect.center)).y;
-            float height = startRect.rect.height;
+            float centerY = parent.InverseTransformPoint(pickerRect.TransformPoint(pickerRect.rect.center)).y;
+            float height = pickerRect.rect.height;
             // Flexible width is the row minus five 8 px gaps and the two square buttons. For
             // example a 600 px row of height 40 leaves 480: picker 96, symbols 120, cancel 158.4,
             // OK 105.6.
@@ -530,7 +529,7 @@ namespace SignColorPicker
             // Shares of the flexible width. The size and alignment entries are ignored because
             // those buttons are square; the rest sum to 1.
             float[] shares = { 0.2f, 0.25f, 0f, 0f, 0.33f, 0.22f };
-            foreach (Button item in new[] { picker, symbolButton, sizeButton, alignmentButton, cancel, ok })
+            foreach (Button item in buttons)
             {
                 RectTransform itemRect = (RectTransform)item.transform;
                 // Cancel and OK belong to the game's dialog, so their layout is saved for Cleanup.
@@ -564,7 +563,6 @@ namespace SignColorPicker
             // Both menus have a top-left pivot and hang 5 px below their button's lower-left
             // corner.
             sizeMenu.transform.position = sizeRect.TransformPoint(new Vector3(sizeRect.rect.xMin, sizeRect.rect.yMin - 5f, 0));
-            RectTransform pickerRect = (RectTransform)picker.transform;
             colorMenu.transform.position = pickerRect.TransformPoint(new Vector3(pickerRect.rect.xMin, pickerRect.rect.yMin - 5f, 0));
         }
         private static void InsertSymbol(string value)
@@ -924,8 +922,7 @@ namespace SignColorPicker
             // First sibling so the frame draws behind the menu content. RebuildPalette finds it by
             // the name "PaletteFrame".
             frame.transform.SetAsFirstSibling();
-            Dictionary<Transform, Transform> mapping = new Dictionary<Transform, Transform>();
-            CopyVisuals(source.transform, frame.transform, mapping);
+            CopyVisuals(source.transform, frame.transform, new Dictionary<Transform, Transform>());
             RectTransform rect = (RectTransform)frame.transform;
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
@@ -1137,7 +1134,7 @@ namespace SignColorPicker
         }
         private static void MarkCurrentColor()
         {
-            Color color = Color.black;
+            Color color;
             // An empty or unparsable selection shows a black caption.
             if (!ColorUtility.TryParseHtmlString(selectedColor, out color)) color = Color.black;
             SetCaptionColor(picker, color);
