@@ -67,8 +67,8 @@ namespace SignColorPicker.Tests
         }
     }
 
-    /// <summary>One test a job of shared/NOTES.md.</summary>
-    public class JobTests : HostTest
+    /// <summary>One test for each thing the plug-in does.</summary>
+    public class FeatureTests : HostTest
     {
         [Fact]
         public void LoadBindsConfigAndPatchesUnloadRemovesAll()
@@ -229,7 +229,7 @@ namespace SignColorPicker.Tests
         }
     }
 
-    /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths that those features rest on.</summary>
     public class RuleTests : HostTest
     {
         private sealed class Note : TextReceiver
