@@ -695,8 +695,9 @@ namespace SignColorPicker
                 swatchButton.navigation = new Navigation { mode = Navigation.Mode.None };
                 swatchButton.onClick.AddListener(() => ApplyColor(swatchColor));
                 AttachFocusHandler(swatchObject, 0, false);
-                AddTooltip(swatchButton, swatchColor.Length == 0 ? "Стандартный цвет таблички" : swatchColor,
-                    swatchColor.Length == 0 ? "Default sign color" : swatchColor);
+                // The default swatch's tooltip text stands in SetButtonTooltip, which re-languages it.
+                if (swatchColor.Length == 0) SetButtonTooltip(swatchButton);
+                else AddTooltip(swatchButton, swatchColor, swatchColor);
             }
         }
         private static TMP_Text HeaderLabel(Transform parent, string name, string text, Vector2 position, Vector2 size, float fontSize)
